@@ -1,7 +1,7 @@
 #!/usr/bin/env bash
 # Stand-in for a Windows install of the service and for the service control manager.
 # Usage: bash stubs/start.sh DIR    Stop: kill $(cat DIR/service.lock)
-# Builds, lays DIR out as an install folder unless it is laid out already, and starts the service
+# Unless DIR is laid out already, builds and lays it out as an install folder. Then starts the service
 # under Mono's mono-service in the background. The service finds its folder from the path of the
 # runtime binary, so a copy of that binary runs it from the single file name DIR/install\adapter\bin\mono.
 set -euo pipefail
@@ -9,8 +9,8 @@ root=$(cd "$(dirname "$0")/.." && pwd)
 dir=${1:?usage: bash stubs/start.sh DIR}
 mkdir -p "$dir"
 dir=$(cd "$dir" && pwd)
-dotnet build -nologo -v q "$root/AdapterService.csproj" >/dev/null
 if [ ! -e "$dir/install\\adapter\\bin\\mono" ]; then
+    out=$(dotnet build -nologo "$root/AdapterService.csproj") || { echo "$out"; exit 1; }
     mkdir -p "$dir/install/adapter/bin" "$dir/install/server/win32/ibm-java2-i386-50/jre/bin"
     cp "$root/bin/Debug/net48/AdapterService.exe" "$root/stubs/jars.txt" "$dir/install/adapter/bin/"
     cp "$root/stubs/java.exe" "$dir/install/server/win32/ibm-java2-i386-50/jre/bin/"
