@@ -38,11 +38,11 @@ wait_for() {
 
 # in_order DIR FIRST PATTERN...: the entries from number FIRST on match the patterns in turn
 in_order() {
-    local dir=$1 n=$2 line p
+    local n=$2 lines p
+    mapfile -t lines < <(entries "$1")
     shift 2
     for p; do
-        line=$(entries "$dir" | sed -n "${n}p")
-        [[ $line == $p ]] || fail "entry $n is '$line', not '$p'"
+        [[ ${lines[n - 1]-} == $p ]] || fail "entry $n is '${lines[n - 1]-}', not '$p'"
         n=$((n + 1))
     done
 }
