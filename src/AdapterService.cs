@@ -66,16 +66,16 @@ namespace AppScanAdapterService
             adapterDirectory = executablePath.Substring(0, executablePath.LastIndexOf("\\"));
 
             // Jump up two folders from the adapter home
-            string posIndicator1 = adapterDirectory.Substring(0, adapterDirectory.LastIndexOf("\\"));
+            string adapterParent = adapterDirectory.Substring(0, adapterDirectory.LastIndexOf("\\"));
             // Assumes the service executable sits at least three folders deep; a shallower path
             // makes LastIndexOf return -1 and Substring throw.
-            string posIndicator2 = posIndicator1.Substring(0, posIndicator1.LastIndexOf("\\"));
+            string installDirectory = adapterParent.Substring(0, adapterParent.LastIndexOf("\\"));
 
             // Build the path to the bundled JRE
-            String jrePAth = posIndicator2 + "\\server\\win32\\ibm-java2-i386-50\\jre\\bin\\java.exe";
-            EventLog.WriteEntry(this.ServiceName, "Using JRE located at " + jrePAth, EventLogEntryType.Information);
+            String jrePath = installDirectory + "\\server\\win32\\ibm-java2-i386-50\\jre\\bin\\java.exe";
+            EventLog.WriteEntry(this.ServiceName, "Using JRE located at " + jrePath, EventLogEntryType.Information);
 
-            return jrePAth;
+            return jrePath;
         }
 
         /// <summary>
