@@ -218,10 +218,10 @@ namespace AppScanAdapterService
                 ProcessStartInfo processInfo = new ProcessStartInfo(javaPath, arguments.ToString());
                 processInfo.WorkingDirectory = adapterDirectory;
                 // The wait below is only bounded; if the stop process hangs it is left running.
-                Process javaProcess1 = Process.Start(processInfo);
+                Process stopProcess = Process.Start(processInfo);
 
                 // Wait for stop process to terminate
-                javaProcess1.WaitForExit(WAIT_TIMEOUT);
+                stopProcess.WaitForExit(WAIT_TIMEOUT);
 
                 // If the java process did not terminate gracefully, kill it and move on.
                 if (javaProcess != null)
